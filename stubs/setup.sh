@@ -13,6 +13,8 @@ cd update-server
 [ -f cert.pem ] || openssl req -x509 -newkey rsa:2048 -nodes -days 3650 -subj "/CN=update.sylevo.com" \
     -addext "subjectAltName=DNS:update.sylevo.com" -keyout key.pem -out cert.pem 2>/dev/null
 if ! cmp -s cert.pem /usr/local/share/ca-certificates/sylevo-update.crt; then
+    # Mono's store keeps one certificate a name: the old one goes out before the new one comes in.
+    rm -f /usr/local/share/ca-certificates/sylevo-update.crt && update-ca-certificates >/dev/null
     cp cert.pem /usr/local/share/ca-certificates/sylevo-update.crt && update-ca-certificates >/dev/null
 fi
 grep -q " update.sylevo.com$" /etc/hosts || echo "127.0.0.1 update.sylevo.com" >> /etc/hosts
