@@ -84,6 +84,14 @@ namespace SyleVo.Tests {
         }
 
         [Fact]
+        public void AClientFolderNeedsBinGameExeDataAndPatch() {
+            string root = UpdateServer.Client();
+            Assert.True(new Engine(root, null).ValidClient);
+            Directory.Delete(Path.Combine(root, "Patch"));
+            Assert.False(new Engine(root, null).ValidClient);
+        }
+
+        [Fact]
         public void LaunchGameStartsGameExeWithFlInBin() {
             string root = UpdateServer.Client(), game = Path.Combine(root, "Bin", "Game.exe"), played = Path.Combine(root, "played.txt");
             File.WriteAllText(game, "#!/bin/sh\necho \"$@ $PWD\" > \"" + played + ".tmp\" && mv \"" + played + ".tmp\" \"" + played + "\"\n");
