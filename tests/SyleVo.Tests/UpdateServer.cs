@@ -3,12 +3,11 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
-using System.Text;
 
 namespace SyleVo.Tests {
     // Runs the update-server stand-in (stubs/update-server/serve.py) on a temporary folder for one test class.
     public sealed class UpdateServer : IDisposable {
-        public static readonly string Repo = FindRepo();
+        static readonly string Repo = FindRepo();
         public readonly string Web = Temp();
         readonly Process server;
         public UpdateServer() {
