@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
@@ -16,8 +15,6 @@ using System.Windows.Shapes;
 using System.Windows.Input;
 using System.Windows.Forms;
 using MessageBox = System.Windows.MessageBox;
-using TextBox = System.Windows.Controls.TextBox;
-using ContextMenuItem = System.Windows.Controls.MenuItem;
 using Button = System.Windows.Controls.Button;
 using ProgressBar = System.Windows.Controls.ProgressBar;
 using Path = System.IO.Path;
